@@ -49,22 +49,22 @@ internal partial class Module1
 	{
 		// Size and count read the same field at offset 8, so they always agree for this array
 		// type.
-		return *(int*)((IntPtr)((void*)e) + 8);
+		return *(int*)((IntPtr)e + 8);
 	}
 
 	internal unsafe static int GetStringArrayCount(afw* e)
 	{
-		return *(int*)((IntPtr)((void*)e) + 8);
+		return *(int*)((IntPtr)e + 8);
 	}
 
 	internal unsafe static ATL.bq* StringArrayElementAt(afw* e, int nIndex)
 	{
 		// Offset 8 holds the element count and offset 4 the data pointer; indexes outside zero to
 		// count minus one throw instead of returning a pointer.
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
 			// Each element is 4 bytes, so index 3 sits 12 bytes past the data pointer.
-			return (ATL.bq*)(nIndex * 4 + *(int*)((IntPtr)((void*)e) + 4));
+			return (ATL.bq*)(nIndex * 4 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -72,15 +72,15 @@ internal partial class Module1
 
 	internal unsafe static int GetPointArraySize(amg* e)
 	{
-		return *(int*)((IntPtr)((void*)e) + 8);
+		return *(int*)((IntPtr)e + 8);
 	}
 
 	internal unsafe static WPt* PointArrayGetAt(amg* e, int nIndex)
 	{
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
 			// Points are 16 bytes each, so index 2 sits 32 bytes past the data pointer.
-			return (WPt*)(nIndex * 16 + *(int*)((IntPtr)((void*)e) + 4));
+			return (WPt*)(nIndex * 16 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -91,9 +91,9 @@ internal partial class Module1
 		// Bit 1 of the archive field at offset 24 selects loading; clear means storing. The count
 		// is written first when storing, and on loading it is read first and the array resized to
 		// it before the raw elements are read, so both sides agree on the element count.
-		if ((*(int*)((IntPtr)((void*)A_0) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
 		{
-			Module1.dec(A_0, (uint)(*(int*)((IntPtr)((void*)e) + 8)));
+			Module1.dec(A_0, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
@@ -102,13 +102,13 @@ internal partial class Module1
 			// before SerializePoints, which reads into the existing buffer.
 			Module1.crt(e, (int)nCount, -1);
 		}
-		Module1.SerializePoints(A_0, (WPt*)(*(int*)((IntPtr)((void*)e) + 4)), *(int*)((IntPtr)((void*)e) + 8));
+		Module1.SerializePoints(A_0, (WPt*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
 	internal unsafe static int GetShortMapCount(amj* e)
 	{
 		// Map element count lives at offset 12, unlike arrays, which keep it at offset 8.
-		return *(int*)((IntPtr)((void*)e) + 12);
+		return *(int*)((IntPtr)e + 12);
 	}
 
 	internal unsafe static void SetShortMapValue(amj* e, int key, short newValue)
@@ -118,14 +118,14 @@ internal partial class Module1
 
 	internal unsafe static int GetItemCount(jn* e)
 	{
-		return *(int*)((IntPtr)((void*)e) + 8);
+		return *(int*)((IntPtr)e + 8);
 	}
 
 	internal unsafe static double* DoubleArrayGetAt(dd* e, int nIndex)
 	{
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
-			return (double*)(nIndex * 8 + *(int*)((IntPtr)((void*)e) + 4));
+			return (double*)(nIndex * 8 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -133,16 +133,16 @@ internal partial class Module1
 
 	internal unsafe static void SerializeDoubleArray(dd* e, CArchive* A_0)
 	{
-		if ((*(int*)((IntPtr)((void*)A_0) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
 		{
-			Module1.dec(A_0, (uint)(*(int*)((IntPtr)((void*)e) + 8)));
+			Module1.dec(A_0, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
 			uint nCount = Module1.deb(A_0);
 			Module1.crz(e, (int)nCount, -1);
 		}
-		Module1.SerializeDoubles(A_0, (double*)(*(int*)((IntPtr)((void*)e) + 4)), *(int*)((IntPtr)((void*)e) + 8));
+		Module1.SerializeDoubles(A_0, (double*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
 	internal unsafe static void SetStringArrayMapValue(agg* e, char* key, CStringArray* newValue)
@@ -153,7 +153,7 @@ internal partial class Module1
 	internal unsafe static __POSITION* GetStringArrayMapStartPosition(agg* e)
 	{
 		int position = 0;
-		if (*(int*)((IntPtr)((void*)e) + 12) != 0)
+		if (*(int*)((IntPtr)e + 12) != 0)
 		{
 			// Returns -1 as a marker position when the map has entries and null when it is empty;
 			// an iteration loop starting from null ends at once.
@@ -169,7 +169,7 @@ internal partial class Module1
 
 	internal unsafe static int GetBoolMapCount(ame* e)
 	{
-		return *(int*)((IntPtr)((void*)e) + 12);
+		return *(int*)((IntPtr)e + 12);
 	}
 
 	internal unsafe static void SetBoolMapValue(ame* e, int key, [MarshalAs(UnmanagedType.U1)] bool newValue)
@@ -192,7 +192,7 @@ internal partial class Module1
 	internal unsafe static __POSITION* GetStringMapStartPosition(agj* e)
 	{
 		int position = 0;
-		if (*(int*)((IntPtr)((void*)e) + 12) != 0)
+		if (*(int*)((IntPtr)e + 12) != 0)
 		{
 			position = ~position;
 		}
@@ -201,7 +201,7 @@ internal partial class Module1
 
 	internal unsafe static int GetIntStringMapCount(agl* e)
 	{
-		return *(int*)((IntPtr)((void*)e) + 12);
+		return *(int*)((IntPtr)e + 12);
 	}
 
 	internal unsafe static void SetIntStringMapValue(agl* e, int key, char* newValue)
@@ -211,9 +211,9 @@ internal partial class Module1
 
 	internal unsafe static CData** DataArrayGetAt(agn* e, int nIndex)
 	{
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
-			return (CData**)(nIndex * 4 + *(int*)((IntPtr)((void*)e) + 4));
+			return (CData**)(nIndex * 4 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -221,16 +221,16 @@ internal partial class Module1
 
 	internal unsafe static void SerializeDataArray(agn* e, CArchive* A_0)
 	{
-		if ((*(int*)((IntPtr)((void*)A_0) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
 		{
-			Module1.dec(A_0, (uint)(*(int*)((IntPtr)((void*)e) + 8)));
+			Module1.dec(A_0, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
 			uint nCount = Module1.deb(A_0);
 			Module1.css(e, (int)nCount, -1);
 		}
-		Module1.SerializeDataPointers(A_0, (CData**)(*(int*)((IntPtr)((void*)e) + 4)), *(int*)((IntPtr)((void*)e) + 8));
+		Module1.SerializeDataPointers(A_0, (CData**)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
 	internal unsafe static void SetIntShortMapValue(amk* e, int key, short newValue)
@@ -260,9 +260,9 @@ internal partial class Module1
 
 	internal unsafe static WPt* PointArrayElementAt(amg* e, int nIndex)
 	{
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
-			return (WPt*)(nIndex * 16 + *(int*)((IntPtr)((void*)e) + 4));
+			return (WPt*)(nIndex * 16 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -274,20 +274,20 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if (nIndex >= *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= *(int*)((IntPtr)e + 8))
 		{
 			// Grows the array to nIndex + 1 when the index is past the end; a negative index
 			// throws before any resize.
 			Module1.crt(e, nIndex + 1, -1);
 		}
-		Module1.dfg((WPt*)(nIndex * 16 + *(int*)((IntPtr)((void*)e) + 4)), newElement);
+		Module1.dfg((WPt*)(nIndex * 16 + *(int*)((IntPtr)e + 4)), newElement);
 	}
 
 	internal unsafe static double* DoubleArrayElementAt(dd* e, int nIndex)
 	{
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
-			return (double*)(nIndex * 8 + *(int*)((IntPtr)((void*)e) + 4));
+			return (double*)(nIndex * 8 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -295,9 +295,9 @@ internal partial class Module1
 
 	internal unsafe static CData** DataArrayElementAt(agn* e, int nIndex)
 	{
-		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)((void*)e) + 8))
+		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
-			return (CData**)(nIndex * 4 + *(int*)((IntPtr)((void*)e) + 4));
+			return (CData**)(nIndex * 4 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
@@ -311,7 +311,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			WPt* current = pElements;
@@ -353,7 +353,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			short* current = pElements;
@@ -393,7 +393,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			int* current = pElements;
@@ -445,7 +445,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			double* current = pElements;
@@ -482,7 +482,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			CData** current = pElements;
@@ -521,7 +521,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			CStringArray** current = pElements;
@@ -558,7 +558,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if ((*(int*)((IntPtr)((void*)ar) + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
 			uint remaining = (uint)nCount;
 			bool* current = pElements;
@@ -728,7 +728,7 @@ internal partial class Module1
 	internal unsafe static void RegisterCleanup()
 	{
 		// Registers cwi to run at process or module exit.
-		Module1._atexit_m((delegate*<void>)(&cwi));
+		Module1._atexit_m(&cwi);
 	}
 
 	internal unsafe static void InitializeMessageMap()
@@ -782,7 +782,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>)(&buj), (void*)view);
+				Module1.___CxxCallUnwindDelDtor(&buj, view);
 			}
 		}
 		return (Module1.CObject*)result;
@@ -858,42 +858,42 @@ internal partial class Module1
 	{
 		// Every handler reaches the document through the pointer at offset 128 of the view, the
 		// same field GetDocument reads.
-		Module1.cmc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e.FunctionList);
+		Module1.cmc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e.FunctionList);
 	}
 
 	internal unsafe static void HandleLoadLocationList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmd(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e.LocationList);
+		Module1.cmd(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e.LocationList);
 	}
 
 	internal unsafe static void HandleLoadProductList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cme(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e.ProductList);
+		Module1.cme(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e.ProductList);
 	}
 
 	internal unsafe static void HandleLoadComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmf(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmf(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleLoadWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmm(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmm(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleLoadNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmo(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmo(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleLoadCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmp(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmp(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleLoadNextComponentsNumber(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.CCAD3DCabinetDoc* document = *(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128);
+		Module1.CCAD3DCabinetDoc* document = *(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128);
 		// The handler fills the event argument so the diagram receives the next component number
 		// as a return value.
 		e.NextComponentsNumber = Module1.cnm(document);
@@ -901,62 +901,62 @@ internal partial class Module1
 
 	internal unsafe static void HandleLoadEquipmentBrowser(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmq(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmq(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleLoadSymbolFromEquipmentDb(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cnr(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cnr(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleSavePrint2DViews(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cms(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cms(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleSaveDrawing(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmt(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmt(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleSaveComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmu(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmu(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleSaveWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmv(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmv(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleSaveNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmw(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmw(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleSaveCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmx(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmx(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleReloadComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmy(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmy(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleReloadWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmz(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cmz(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleReloadNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cna(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cna(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleReloadCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cnb(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+		Module1.cnb(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 	}
 
 	internal unsafe static void HandleGoToComponent(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
@@ -972,7 +972,7 @@ internal partial class Module1
 			{
 				diagramInterface.CloseApplication();
 			}
-			Module1.cnc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)((void*)h) + 128), e);
+			Module1.cnc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 		}
 	}
 }
