@@ -12,9 +12,7 @@ internal partial class Module1
 	{
 		// The handle slot is read as 32 bits, so this layout assumes a 32-bit process; the slot is
 		// zeroed after Free so a later FreeHandle on the same slot does not free a stale handle.
-		IntPtr value = new IntPtr(*(int*)e);
-		GCHandle gchandle = GCHandle.FromIntPtr(value);
-		gchandle.Free();
+		GCHandle.FromIntPtr(new IntPtr(*(int*)e)).Free();
 		*(int*)e = 0;
 	}
 
@@ -24,8 +22,7 @@ internal partial class Module1
 	{
 		// Allocates a normal handle with no target; the caller stores the object later. The slot
 		// must be released with FreeHandle or the handle leaks.
-		IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc(null));
-		*(int*)e = value.ToInt32();
+		*(int*)e = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToInt32();
 		return e;
 	}
 
@@ -157,7 +154,7 @@ internal partial class Module1
 		{
 			// Returns -1 as a marker position when the map has entries and null when it is empty;
 			// an iteration loop starting from null ends at once.
-			position = ~position;
+			position = -1;
 		}
 		return (__POSITION*)position;
 	}
@@ -194,7 +191,7 @@ internal partial class Module1
 		int position = 0;
 		if (*(int*)((IntPtr)e + 12) != 0)
 		{
-			position = ~position;
+			position = -1;
 		}
 		return (__POSITION*)position;
 	}
@@ -629,8 +626,7 @@ internal partial class Module1
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		char* lpsz = *pElement2;
-		if (Module1.dga(pElement1, lpsz) != 0)
+		if (Module1.dga(pElement1, *pElement2) != 0)
 		{
 			return 0;
 		}
@@ -893,10 +889,9 @@ internal partial class Module1
 
 	internal unsafe static void HandleLoadNextComponentsNumber(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.CCAD3DCabinetDoc* document = *(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128);
 		// The handler fills the event argument so the diagram receives the next component number
 		// as a return value.
-		e.NextComponentsNumber = Module1.cnm(document);
+		e.NextComponentsNumber = Module1.cnm(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128));
 	}
 
 	internal unsafe static void HandleLoadEquipmentBrowser(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
@@ -961,17 +956,12 @@ internal partial class Module1
 
 	internal unsafe static void HandleGoToComponent(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		string externalComponentId = e.ExternalComponentId;
 		// Acts only when both a page id and a non-empty component id are given. The diagram
 		// application is closed before the document jumps to the component, and nothing happens
 		// otherwise.
-		if (e.PageId != 0L && externalComponentId != null && externalComponentId != "")
+		if (e.PageId != 0L && !string.IsNullOrEmpty(e.ExternalComponentId))
 		{
-			DiagramInterface diagramInterface = (DiagramInterface)sender;
-			if (diagramInterface != null)
-			{
-				diagramInterface.CloseApplication();
-			}
+			((DiagramInterface)sender)?.CloseApplication();
 			Module1.cnc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
 		}
 	}
