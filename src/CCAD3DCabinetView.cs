@@ -215,22 +215,22 @@ internal partial class Module1
 
 	internal unsafe static void HandleDrawingShown(Module1.CCAD3DCabinetView* h, object sender, EventArgs e)
 	{
-		Module1.DrawingShown(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.DrawingShown(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleMarkComponentNotUsedOtherPage(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.MarkComponentNotUsedOtherPage(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.MarkComponentNotUsedOtherPage(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleMarkWireNotUsedOtherPage(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.MarkWireNotUsedOtherPage(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.MarkWireNotUsedOtherPage(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleMarkCableNotUsedOtherPage(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.MarkCableNotUsedOtherPage(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.MarkCableNotUsedOtherPage(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleGoToWire(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
@@ -239,7 +239,7 @@ internal partial class Module1
 		if (e.PageId != 0L && !string.IsNullOrEmpty(e.ExternalWireId))
 		{
 			((DiagramInterface)sender)?.CloseApplication();
-			Module1.GoToWire(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+			Module1.GoToWire(Module1.GetDocument(h), e);
 		}
 	}
 
@@ -248,7 +248,7 @@ internal partial class Module1
 		if (e.PageId != 0L && !string.IsNullOrEmpty(e.ExternalCableId))
 		{
 			((DiagramInterface)sender)?.CloseApplication();
-			Module1.GoToCable(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+			Module1.GoToCable(Module1.GetDocument(h), e);
 		}
 	}
 }

@@ -852,106 +852,104 @@ internal partial class Module1
 
 	internal unsafe static void HandleLoadFunctionList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		// Every handler reaches the document through the pointer at offset 128 of the view, the
-		// same field GetDocument reads.
-		Module1.cmc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e.FunctionList);
+		Module1.cmc(Module1.GetDocument(h), e.FunctionList);
 	}
 
 	internal unsafe static void HandleLoadLocationList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmd(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e.LocationList);
+		Module1.cmd(Module1.GetDocument(h), e.LocationList);
 	}
 
 	internal unsafe static void HandleLoadProductList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cme(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e.ProductList);
+		Module1.cme(Module1.GetDocument(h), e.ProductList);
 	}
 
 	internal unsafe static void HandleLoadComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmf(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmf(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmm(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmm(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmo(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmo(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmp(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmp(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadNextComponentsNumber(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
 		// The handler fills the event argument so the diagram receives the next component number
 		// as a return value.
-		e.NextComponentsNumber = Module1.cnm(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128));
+		e.NextComponentsNumber = Module1.cnm(Module1.GetDocument(h));
 	}
 
 	internal unsafe static void HandleLoadEquipmentBrowser(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmq(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmq(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadSymbolFromEquipmentDb(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cnr(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cnr(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSavePrint2DViews(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cms(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cms(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveDrawing(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmt(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmt(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmu(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmu(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmv(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmv(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmw(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmw(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmx(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmx(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmy(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmy(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmz(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cmz(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cna(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cna(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cnb(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+		Module1.cnb(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleGoToComponent(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
@@ -962,7 +960,7 @@ internal partial class Module1
 		if (e.PageId != 0L && !string.IsNullOrEmpty(e.ExternalComponentId))
 		{
 			((DiagramInterface)sender)?.CloseApplication();
-			Module1.cnc(*(Module1.CCAD3DCabinetDoc**)((IntPtr)h + 128), e);
+			Module1.cnc(Module1.GetDocument(h), e);
 		}
 	}
 }
