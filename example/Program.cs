@@ -13,7 +13,7 @@ internal static class Program
 		Module1.InitializeMessageMap();
 		Module1.RegisterCleanup();
 		Module1.CCAD3DCabinetView* view = (Module1.CCAD3DCabinetView*)((delegate*<Module1.CObject*>)Module1.GetThisClass()->m_pfnCreateObject)();
-		Module1.CCAD3DCabinetDoc* document = Module1.ConstructDocument((Module1.CCAD3DCabinetDoc*)Module1.@new(4U));
+		Module1.CCAD3DCabinetDoc* document = Module1.ConstructDocument((Module1.CCAD3DCabinetDoc*)Module1.@new((uint)sizeof(Module1.CCAD3DCabinetDoc)));
 		*(Module1.CCAD3DCabinetDoc**)((IntPtr)view + 128) = document;
 		DiagramInterface diagram = new DiagramInterface();
 		Module1.AttachDiagramEvents(view, diagram, viewerMode);

@@ -178,7 +178,7 @@ internal partial class Module1
 		{
 			Module1.CRuntimeClass* runtimeClass = (Module1.CRuntimeClass*)Module1.@new((uint)sizeof(Module1.CRuntimeClass));
 			runtimeClass->m_lpszClassName = (char*)Marshal.StringToHGlobalUni("CCAD3DCabinetView");
-			runtimeClass->m_nObjectSize = 1032;
+			runtimeClass->m_nObjectSize = sizeof(Module1.CCAD3DCabinetView);
 			runtimeClass->m_pfnCreateObject = (IntPtr)(delegate*<Module1.CObject*>)(&CreateObject);
 			Module1.classCCAD3DCabinetView = runtimeClass;
 		}

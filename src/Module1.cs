@@ -759,7 +759,7 @@ internal partial class Module1
 		// Allocates the 1032-byte view. If construction throws, the unwind call frees the memory
 		// through buj so the raw allocation does not leak; a failed allocation gives null without
 		// constructing.
-		Module1.CCAD3DCabinetView* view = (Module1.CCAD3DCabinetView*)Module1.@new(1032U);
+		Module1.CCAD3DCabinetView* view = (Module1.CCAD3DCabinetView*)Module1.@new((uint)sizeof(Module1.CCAD3DCabinetView));
 		bool constructed = false;
 		Module1.CCAD3DCabinetView* result;
 		try
