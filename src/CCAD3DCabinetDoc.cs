@@ -23,7 +23,7 @@ internal partial class Module1
 
 	internal unsafe static Module1.CCAD3DCabinetDoc* ConstructDocument(Module1.CCAD3DCabinetDoc* e)
 	{
-		Module1.AllocHandle((ami*)e);
+		Module1.AllocHandle((gcroot*)e);
 		GCHandle slot = GCHandle.FromIntPtr(new IntPtr(*(int*)e));
 		slot.Target = new Module1.CCAD3DCabinetDoc.Data();
 		return e;

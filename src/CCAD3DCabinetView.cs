@@ -165,9 +165,9 @@ internal partial class Module1
 	{
 		*(int*)((IntPtr)e + 32) = 0;
 		*(Module1.CCAD3DCabinetDoc**)((IntPtr)e + 128) = null;
-		Module1.AllocHandle((ami*)((IntPtr)e + 1016));
+		Module1.AllocHandle((gcroot*)((IntPtr)e + 1016));
 		*(int*)((IntPtr)e + 1024) = -500;
-		Module1.ddt((ATL.bq*)((IntPtr)e + 1028));
+		Module1.ConstructString((ATL.CStringT*)((IntPtr)e + 1028));
 		return e;
 	}
 
@@ -206,8 +206,8 @@ internal partial class Module1
 	{
 		if (Module1.messageMap != null)
 		{
-			Module1.buj((void*)Module1.messageMap->lpEntries);
-			Module1.buj(Module1.messageMap);
+			Module1.@delete((void*)Module1.messageMap->lpEntries);
+			Module1.@delete(Module1.messageMap);
 			Module1.messageMap = null;
 		}
 		Module1.avx = false;

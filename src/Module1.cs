@@ -8,7 +8,7 @@ internal partial class Module1
 {
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void FreeHandle(ami* e)
+	internal unsafe static void FreeHandle(gcroot* e)
 	{
 		// The handle slot is read as 32 bits, so this layout assumes a 32-bit process; the slot is
 		// zeroed after Free so a later FreeHandle on the same slot does not free a stale handle.
@@ -18,7 +18,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static ami* AllocHandle(ami* e)
+	internal unsafe static gcroot* AllocHandle(gcroot* e)
 	{
 		// Allocates a normal handle with no target; the caller stores the object later. The slot
 		// must be released with FreeHandle or the handle leaks.
@@ -27,52 +27,52 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool StringEquals(ATL.bq* str1, char* psz2)
+	internal unsafe static bool StringEquals(ATL.CStringT* str1, char* psz2)
 	{
-		// dga returns zero on equality, so this is a case-sensitive or other comparison whose
-		// rules belong to dga, not a boolean test.
-		return Module1.dga(str1, psz2) == 0;
+		// CompareString returns zero on equality, so this is a case-sensitive or other comparison whose
+		// rules belong to CompareString, not a boolean test.
+		return Module1.CompareString(str1, psz2) == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool StringEquals(ATL.bq* str1, ATL.bq* str2)
+	internal unsafe static bool StringEquals(ATL.CStringT* str1, ATL.CStringT* str2)
 	{
-		// The second string is converted to a character pointer by ddu so the same dga comparison
+		// The second string is converted to a character pointer by GetString so the same CompareString comparison
 		// as the overload above is used.
-		return Module1.dga(str1, Module1.ddu((ATL.ek*)str2)) == 0;
+		return Module1.CompareString(str1, Module1.GetString((ATL.CSimpleStringT*)str2)) == 0;
 	}
 
-	internal unsafe static int GetStringArraySize(afw* e)
+	internal unsafe static int GetStringArraySize(CStringCArray* e)
 	{
 		// Size and count read the same field at offset 8, so they always agree for this array
 		// type.
 		return *(int*)((IntPtr)e + 8);
 	}
 
-	internal unsafe static int GetStringArrayCount(afw* e)
+	internal unsafe static int GetStringArrayCount(CStringCArray* e)
 	{
 		return *(int*)((IntPtr)e + 8);
 	}
 
-	internal unsafe static ATL.bq* StringArrayElementAt(afw* e, int nIndex)
+	internal unsafe static ATL.CStringT* StringArrayElementAt(CStringCArray* e, int nIndex)
 	{
 		// Offset 8 holds the element count and offset 4 the data pointer; indexes outside zero to
 		// count minus one throw instead of returning a pointer.
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
 			// Each element is 4 bytes, so index 3 sits 12 bytes past the data pointer.
-			return (ATL.bq*)(nIndex * 4 + *(int*)((IntPtr)e + 4));
+			return (ATL.CStringT*)(nIndex * 4 + *(int*)((IntPtr)e + 4));
 		}
 		Module1.AfxThrowInvalidArgException();
 		return null;
 	}
 
-	internal unsafe static int GetPointArraySize(amg* e)
+	internal unsafe static int GetPointArraySize(CPointArray* e)
 	{
 		return *(int*)((IntPtr)e + 8);
 	}
 
-	internal unsafe static WPt* PointArrayGetAt(amg* e, int nIndex)
+	internal unsafe static WPt* PointArrayGetAt(CPointArray* e, int nIndex)
 	{
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
@@ -83,42 +83,42 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void SerializePointArray(amg* e, CArchive* A_0)
+	internal unsafe static void SerializePointArray(CPointArray* e, CArchive* A_0)
 	{
 		// Bit 1 of the archive field at offset 24 selects loading; clear means storing. The count
 		// is written first when storing, and on loading it is read first and the array resized to
 		// it before the raw elements are read, so both sides agree on the element count.
 		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
 		{
-			Module1.dec(A_0, (uint)(*(int*)((IntPtr)e + 8)));
+			Module1.ArchiveWriteCount(A_0, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
-			uint nCount = Module1.deb(A_0);
-			// Passing -1 as the growth step leaves growth behavior to crt; the resize must happen
+			uint nCount = Module1.ArchiveReadCount(A_0);
+			// Passing -1 as the growth step leaves growth behavior to PointArraySetSize; the resize must happen
 			// before SerializePoints, which reads into the existing buffer.
-			Module1.crt(e, (int)nCount, -1);
+			Module1.PointArraySetSize(e, (int)nCount, -1);
 		}
 		Module1.SerializePoints(A_0, (WPt*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
-	internal unsafe static int GetShortMapCount(amj* e)
+	internal unsafe static int GetShortMapCount(CShortMap* e)
 	{
 		// Map element count lives at offset 12, unlike arrays, which keep it at offset 8.
 		return *(int*)((IntPtr)e + 12);
 	}
 
-	internal unsafe static void SetShortMapValue(amj* e, int key, short newValue)
+	internal unsafe static void SetShortMapValue(CShortMap* e, int key, short newValue)
 	{
-		*Module1.crw(e, key) = newValue;
+		*Module1.ShortMapItem(e, key) = newValue;
 	}
 
-	internal unsafe static int GetItemCount(jn* e)
+	internal unsafe static int GetItemCount(CItemArray* e)
 	{
 		return *(int*)((IntPtr)e + 8);
 	}
 
-	internal unsafe static double* DoubleArrayGetAt(dd* e, int nIndex)
+	internal unsafe static double* DoubleArrayGetAt(CDoubleArray* e, int nIndex)
 	{
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
@@ -128,26 +128,26 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void SerializeDoubleArray(dd* e, CArchive* A_0)
+	internal unsafe static void SerializeDoubleArray(CDoubleArray* e, CArchive* A_0)
 	{
 		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
 		{
-			Module1.dec(A_0, (uint)(*(int*)((IntPtr)e + 8)));
+			Module1.ArchiveWriteCount(A_0, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
-			uint nCount = Module1.deb(A_0);
-			Module1.crz(e, (int)nCount, -1);
+			uint nCount = Module1.ArchiveReadCount(A_0);
+			Module1.DoubleArraySetSize(e, (int)nCount, -1);
 		}
 		Module1.SerializeDoubles(A_0, (double*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
-	internal unsafe static void SetStringArrayMapValue(agg* e, char* key, CStringArray* newValue)
+	internal unsafe static void SetStringArrayMapValue(CStringArrayMap* e, char* key, CStringArray* newValue)
 	{
-		*(CStringArray**)Module1.csc(e, key) = newValue;
+		*(CStringArray**)Module1.StringArrayMapItem(e, key) = newValue;
 	}
 
-	internal unsafe static __POSITION* GetStringArrayMapStartPosition(agg* e)
+	internal unsafe static __POSITION* GetStringArrayMapStartPosition(CStringArrayMap* e)
 	{
 		int position = 0;
 		if (*(int*)((IntPtr)e + 12) != 0)
@@ -159,34 +159,34 @@ internal partial class Module1
 		return (__POSITION*)position;
 	}
 
-	internal unsafe static void SetStringShortMapValue(amf* e, char* key, short newValue)
+	internal unsafe static void SetStringShortMapValue(CStringShortMap* e, char* key, short newValue)
 	{
-		*Module1.cse(e, key) = newValue;
+		*Module1.StringShortMapItem(e, key) = newValue;
 	}
 
-	internal unsafe static int GetBoolMapCount(ame* e)
+	internal unsafe static int GetBoolMapCount(CBoolMap* e)
 	{
 		return *(int*)((IntPtr)e + 12);
 	}
 
-	internal unsafe static void SetBoolMapValue(ame* e, int key, [MarshalAs(UnmanagedType.U1)] bool newValue)
+	internal unsafe static void SetBoolMapValue(CBoolMap* e, int key, [MarshalAs(UnmanagedType.U1)] bool newValue)
 	{
-		*Module1.csg(e, key) = newValue;
+		*Module1.BoolMapItem(e, key) = newValue;
 	}
 
-	internal unsafe static void SetDoubleMapValue(amh* e, char* key, double newValue)
+	internal unsafe static void SetDoubleMapValue(CDoubleMap* e, char* key, double newValue)
 	{
-		*Module1.csj(e, key) = newValue;
+		*Module1.DoubleMapItem(e, key) = newValue;
 	}
 
-	internal unsafe static void SetStringMapValue(agj* e, char* key, char* newValue)
+	internal unsafe static void SetStringMapValue(CStringMap* e, char* key, char* newValue)
 	{
-		// The string value is assigned through ddr rather than stored as a pointer, so the map
+		// The string value is assigned through AssignString rather than stored as a pointer, so the map
 		// owns its own copy of the text.
-		Module1.ddr(Module1.csm(e, key), newValue);
+		Module1.AssignString(Module1.StringMapItem(e, key), newValue);
 	}
 
-	internal unsafe static __POSITION* GetStringMapStartPosition(agj* e)
+	internal unsafe static __POSITION* GetStringMapStartPosition(CStringMap* e)
 	{
 		int position = 0;
 		if (*(int*)((IntPtr)e + 12) != 0)
@@ -196,17 +196,17 @@ internal partial class Module1
 		return (__POSITION*)position;
 	}
 
-	internal unsafe static int GetIntStringMapCount(agl* e)
+	internal unsafe static int GetIntStringMapCount(CIntStringMap* e)
 	{
 		return *(int*)((IntPtr)e + 12);
 	}
 
-	internal unsafe static void SetIntStringMapValue(agl* e, int key, char* newValue)
+	internal unsafe static void SetIntStringMapValue(CIntStringMap* e, int key, char* newValue)
 	{
-		Module1.ddr(Module1.csp(e, key), newValue);
+		Module1.AssignString(Module1.IntStringMapItem(e, key), newValue);
 	}
 
-	internal unsafe static CData** DataArrayGetAt(agn* e, int nIndex)
+	internal unsafe static CData** DataArrayGetAt(CDataArray* e, int nIndex)
 	{
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
@@ -216,46 +216,46 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void SerializeDataArray(agn* e, CArchive* A_0)
+	internal unsafe static void SerializeDataArray(CDataArray* e, CArchive* A_0)
 	{
 		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
 		{
-			Module1.dec(A_0, (uint)(*(int*)((IntPtr)e + 8)));
+			Module1.ArchiveWriteCount(A_0, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
-			uint nCount = Module1.deb(A_0);
-			Module1.css(e, (int)nCount, -1);
+			uint nCount = Module1.ArchiveReadCount(A_0);
+			Module1.DataArraySetSize(e, (int)nCount, -1);
 		}
 		Module1.SerializeDataPointers(A_0, (CData**)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
-	internal unsafe static void SetIntShortMapValue(amk* e, int key, short newValue)
+	internal unsafe static void SetIntShortMapValue(CIntShortMap* e, int key, short newValue)
 	{
-		*Module1.csv(e, key) = newValue;
+		*Module1.IntShortMapItem(e, key) = newValue;
 	}
 
-	internal unsafe static void DestroyStringArrayMapAssoc(agg.CAssoc* e)
+	internal unsafe static void DestroyStringArrayMapAssoc(CStringArrayMap.CAssoc* e)
 	{
-		Module1.dds((ATL.bq*)e);
+		Module1.DestroyString((ATL.CStringT*)e);
 	}
 
-	internal unsafe static void DestroyStringShortMapAssoc(amf.CAssoc* e)
+	internal unsafe static void DestroyStringShortMapAssoc(CStringShortMap.CAssoc* e)
 	{
-		Module1.dds((ATL.bq*)e);
+		Module1.DestroyString((ATL.CStringT*)e);
 	}
 
-	internal unsafe static void DestroyStringArrayMapPair(agg.CPair* e)
+	internal unsafe static void DestroyStringArrayMapPair(CStringArrayMap.CPair* e)
 	{
-		Module1.dds((ATL.bq*)e);
+		Module1.DestroyString((ATL.CStringT*)e);
 	}
 
-	internal unsafe static void DestroyStringShortMapPair(amf.CPair* e)
+	internal unsafe static void DestroyStringShortMapPair(CStringShortMap.CPair* e)
 	{
-		Module1.dds((ATL.bq*)e);
+		Module1.DestroyString((ATL.CStringT*)e);
 	}
 
-	internal unsafe static WPt* PointArrayElementAt(amg* e, int nIndex)
+	internal unsafe static WPt* PointArrayElementAt(CPointArray* e, int nIndex)
 	{
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
@@ -265,7 +265,7 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void PointArraySetAtGrow(amg* e, int nIndex, WPt* newElement)
+	internal unsafe static void PointArraySetAtGrow(CPointArray* e, int nIndex, WPt* newElement)
 	{
 		if (nIndex < 0)
 		{
@@ -275,12 +275,12 @@ internal partial class Module1
 		{
 			// Grows the array to nIndex + 1 when the index is past the end; a negative index
 			// throws before any resize.
-			Module1.crt(e, nIndex + 1, -1);
+			Module1.PointArraySetSize(e, nIndex + 1, -1);
 		}
-		Module1.dfg((WPt*)(nIndex * 16 + *(int*)((IntPtr)e + 4)), newElement);
+		Module1.AssignPoint((WPt*)(nIndex * 16 + *(int*)((IntPtr)e + 4)), newElement);
 	}
 
-	internal unsafe static double* DoubleArrayElementAt(dd* e, int nIndex)
+	internal unsafe static double* DoubleArrayElementAt(CDoubleArray* e, int nIndex)
 	{
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
@@ -290,7 +290,7 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static CData** DataArrayElementAt(agn* e, int nIndex)
+	internal unsafe static CData** DataArrayElementAt(CDataArray* e, int nIndex)
 	{
 		if (nIndex >= 0 && nIndex < *(int*)((IntPtr)e + 8))
 		{
@@ -318,7 +318,7 @@ internal partial class Module1
 				// bytes; for example 200000000 points go out as 134217727 then 65782273.
 				uint chunk = remaining >= 134217727U ? 134217727U : remaining;
 				uint byteCount = chunk * 16U;
-				Module1.dea(ar, current, byteCount);
+				Module1.ArchiveWrite(ar, current, byteCount);
 				remaining -= chunk;
 				current = (WPt*)((byte*)current + byteCount);
 			}
@@ -333,7 +333,7 @@ internal partial class Module1
 				uint byteCount = chunk * 16U;
 				// A short read means the archive ended early; it throws an archive exception with
 				// code 3 rather than leaving a partly filled buffer unreported.
-				if (Module1.ddz(ar, current, byteCount) != byteCount)
+				if (Module1.ArchiveRead(ar, current, byteCount) != byteCount)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -360,7 +360,7 @@ internal partial class Module1
 				// 2^31: 1073741823 shorts, 536870911 ints or pointers, 268435455 doubles,
 				// 2147483647 bools.
 				uint chunk = remaining >= 1073741823U ? 1073741823U : remaining;
-				Module1.dea(ar, current, chunk * 2U);
+				Module1.ArchiveWrite(ar, current, chunk * 2U);
 				remaining -= chunk;
 				current = (short*)((byte*)current + chunk * 2U);
 			}
@@ -373,7 +373,7 @@ internal partial class Module1
 			{
 				uint chunk = remaining >= 1073741823U ? 1073741823U : remaining;
 				uint byteCount = chunk * 2U;
-				if (Module1.ddz(ar, current, byteCount) != byteCount)
+				if (Module1.ArchiveRead(ar, current, byteCount) != byteCount)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -397,7 +397,7 @@ internal partial class Module1
 			while (remaining > 0U)
 			{
 				uint chunk = remaining >= 536870911U ? 536870911U : remaining;
-				Module1.dea(ar, current, chunk * 4U);
+				Module1.ArchiveWrite(ar, current, chunk * 4U);
 				remaining -= chunk;
 				current = (int*)((byte*)current + chunk * 4U);
 			}
@@ -410,7 +410,7 @@ internal partial class Module1
 			{
 				uint chunk = remaining >= 536870911U ? 536870911U : remaining;
 				uint byteCount = chunk * 4U;
-				if (Module1.ddz(ar, current, byteCount) != byteCount)
+				if (Module1.ArchiveRead(ar, current, byteCount) != byteCount)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -449,7 +449,7 @@ internal partial class Module1
 			while (remaining > 0U)
 			{
 				uint chunk = remaining >= 268435455U ? 268435455U : remaining;
-				Module1.dea(ar, current, chunk * 8U);
+				Module1.ArchiveWrite(ar, current, chunk * 8U);
 				remaining -= chunk;
 				current = (double*)((byte*)current + chunk * 8U);
 			}
@@ -462,7 +462,7 @@ internal partial class Module1
 			{
 				uint chunk = remaining >= 268435455U ? 268435455U : remaining;
 				uint byteCount = chunk * 8U;
-				if (Module1.ddz(ar, current, byteCount) != byteCount)
+				if (Module1.ArchiveRead(ar, current, byteCount) != byteCount)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -488,7 +488,7 @@ internal partial class Module1
 				uint chunk = remaining >= 536870911U ? 536870911U : remaining;
 				// Pointer values are written as raw 4-byte addresses, so a loaded array holds
 				// addresses from the storing process, not rebuilt objects.
-				Module1.dea(ar, current, chunk * 4U);
+				Module1.ArchiveWrite(ar, current, chunk * 4U);
 				remaining -= chunk;
 				current = (CData**)((byte*)current + chunk * 4U);
 			}
@@ -501,7 +501,7 @@ internal partial class Module1
 			{
 				uint chunk = remaining >= 536870911U ? 536870911U : remaining;
 				uint byteCount = chunk * 4U;
-				if (Module1.ddz(ar, current, byteCount) != byteCount)
+				if (Module1.ArchiveRead(ar, current, byteCount) != byteCount)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -525,7 +525,7 @@ internal partial class Module1
 			while (remaining > 0U)
 			{
 				uint chunk = remaining >= 536870911U ? 536870911U : remaining;
-				Module1.dea(ar, current, chunk * 4U);
+				Module1.ArchiveWrite(ar, current, chunk * 4U);
 				remaining -= chunk;
 				current = (CStringArray**)((byte*)current + chunk * 4U);
 			}
@@ -538,7 +538,7 @@ internal partial class Module1
 			{
 				uint chunk = remaining >= 536870911U ? 536870911U : remaining;
 				uint byteCount = chunk * 4U;
-				if (Module1.ddz(ar, current, byteCount) != byteCount)
+				if (Module1.ArchiveRead(ar, current, byteCount) != byteCount)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -562,7 +562,7 @@ internal partial class Module1
 			while (remaining > 0U)
 			{
 				uint chunk = remaining >= 2147483647U ? 2147483647U : remaining;
-				Module1.dea(ar, current, chunk);
+				Module1.ArchiveWrite(ar, current, chunk);
 				remaining -= chunk;
 				current = (bool*)((byte*)current + chunk);
 			}
@@ -574,7 +574,7 @@ internal partial class Module1
 			while (remaining > 0U)
 			{
 				uint chunk = remaining >= 2147483647U ? 2147483647U : remaining;
-				if (Module1.ddz(ar, current, chunk) != chunk)
+				if (Module1.ArchiveRead(ar, current, chunk) != chunk)
 				{
 					Module1.AfxThrowArchiveException(3, null);
 					break;
@@ -585,26 +585,26 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void DestroyDoubleMapAssoc(amh.CAssoc* e)
+	internal unsafe static void DestroyDoubleMapAssoc(CDoubleMap.CAssoc* e)
 	{
-		Module1.dds((ATL.bq*)e);
+		Module1.DestroyString((ATL.CStringT*)e);
 	}
 
-	internal unsafe static void DestroyIntStringMapAssoc(agl.CAssoc* e)
+	internal unsafe static void DestroyIntStringMapAssoc(CIntStringMap.CAssoc* e)
 	{
 		// In the int-to-string entry the key is a 4-byte int first, so the string member starts at
 		// offset 4 and only it is destroyed.
-		Module1.dds((ATL.bq*)((byte*)e + 4));
+		Module1.DestroyString((ATL.CStringT*)((byte*)e + 4));
 	}
 
-	internal unsafe static void DestroyDoubleMapPair(amh.CPair* e)
+	internal unsafe static void DestroyDoubleMapPair(CDoubleMap.CPair* e)
 	{
-		Module1.dds((ATL.bq*)e);
+		Module1.DestroyString((ATL.CStringT*)e);
 	}
 
-	internal unsafe static void DestroyIntStringMapPair(agl.CPair* e)
+	internal unsafe static void DestroyIntStringMapPair(CIntStringMap.CPair* e)
 	{
-		Module1.dds((ATL.bq*)((byte*)e + 4));
+		Module1.DestroyString((ATL.CStringT*)((byte*)e + 4));
 	}
 
 	internal unsafe static int CompareIntKeys(int* pElement1, int* pElement2)
@@ -620,104 +620,104 @@ internal partial class Module1
 		return 1;
 	}
 
-	internal unsafe static int CompareStringKeys(ATL.bq* pElement1, char** pElement2)
+	internal unsafe static int CompareStringKeys(ATL.CStringT* pElement1, char** pElement2)
 	{
 		if (pElement1 == null || pElement2 == null)
 		{
 			Module1.AfxThrowInvalidArgException();
 		}
-		if (Module1.dga(pElement1, *pElement2) != 0)
+		if (Module1.CompareString(pElement1, *pElement2) != 0)
 		{
 			return 0;
 		}
 		return 1;
 	}
 
-	internal unsafe static amk.CAssoc* ConstructIntShortMapAssoc(amk.CAssoc* e, int key)
+	internal unsafe static CIntShortMap.CAssoc* ConstructIntShortMapAssoc(CIntShortMap.CAssoc* e, int key)
 	{
 		*(int*)e = key;
 		return e;
 	}
 
-	internal unsafe static amh.CAssoc* ConstructDoubleMapAssoc(amh.CAssoc* e, char* key)
+	internal unsafe static CDoubleMap.CAssoc* ConstructDoubleMapAssoc(CDoubleMap.CAssoc* e, char* key)
 	{
-		Module1.ddt((ATL.bq*)e, key);
+		Module1.ConstructString((ATL.CStringT*)e, key);
 		return e;
 	}
 
-	internal unsafe static ame.CAssoc* ConstructBoolMapAssoc(ame.CAssoc* e, int key)
-	{
-		*(int*)e = key;
-		return e;
-	}
-
-	internal unsafe static amj.CAssoc* ConstructShortMapAssoc(amj.CAssoc* e, int key)
+	internal unsafe static CBoolMap.CAssoc* ConstructBoolMapAssoc(CBoolMap.CAssoc* e, int key)
 	{
 		*(int*)e = key;
 		return e;
 	}
 
-	internal unsafe static amf.CAssoc* ConstructStringShortMapAssoc(amf.CAssoc* e, char* key)
+	internal unsafe static CShortMap.CAssoc* ConstructShortMapAssoc(CShortMap.CAssoc* e, int key)
 	{
-		Module1.ddt((ATL.bq*)e, key);
+		*(int*)e = key;
 		return e;
 	}
 
-	internal unsafe static agl.CAssoc* ConstructIntStringMapAssoc(agl.CAssoc* e, int key)
+	internal unsafe static CStringShortMap.CAssoc* ConstructStringShortMapAssoc(CStringShortMap.CAssoc* e, char* key)
+	{
+		Module1.ConstructString((ATL.CStringT*)e, key);
+		return e;
+	}
+
+	internal unsafe static CIntStringMap.CAssoc* ConstructIntStringMapAssoc(CIntStringMap.CAssoc* e, int key)
 	{
 		*(int*)e = key;
 		// Constructs an empty string at offset 4 after storing the key; the value is set later
 		// through SetIntStringMapValue.
-		Module1.ddt((ATL.bq*)((byte*)e + 4));
+		Module1.ConstructString((ATL.CStringT*)((byte*)e + 4));
 		return e;
 	}
 
-	internal unsafe static agg.CAssoc* ConstructStringArrayMapAssoc(agg.CAssoc* e, char* key)
+	internal unsafe static CStringArrayMap.CAssoc* ConstructStringArrayMapAssoc(CStringArrayMap.CAssoc* e, char* key)
 	{
-		Module1.ddt((ATL.bq*)e, key);
+		Module1.ConstructString((ATL.CStringT*)e, key);
 		return e;
 	}
 
-	internal unsafe static amk.CPair* ConstructIntShortMapPair(amk.CPair* e, int keyval)
-	{
-		*(int*)e = keyval;
-		return e;
-	}
-
-	internal unsafe static amh.CPair* ConstructDoubleMapPair(amh.CPair* e, char* keyval)
-	{
-		Module1.ddt((ATL.bq*)e, keyval);
-		return e;
-	}
-
-	internal unsafe static ame.CPair* ConstructBoolMapPair(ame.CPair* e, int keyval)
+	internal unsafe static CIntShortMap.CPair* ConstructIntShortMapPair(CIntShortMap.CPair* e, int keyval)
 	{
 		*(int*)e = keyval;
 		return e;
 	}
 
-	internal unsafe static amj.CPair* ConstructShortMapPair(amj.CPair* e, int keyval)
+	internal unsafe static CDoubleMap.CPair* ConstructDoubleMapPair(CDoubleMap.CPair* e, char* keyval)
+	{
+		Module1.ConstructString((ATL.CStringT*)e, keyval);
+		return e;
+	}
+
+	internal unsafe static CBoolMap.CPair* ConstructBoolMapPair(CBoolMap.CPair* e, int keyval)
 	{
 		*(int*)e = keyval;
 		return e;
 	}
 
-	internal unsafe static amf.CPair* ConstructStringShortMapPair(amf.CPair* e, char* keyval)
-	{
-		Module1.ddt((ATL.bq*)e, keyval);
-		return e;
-	}
-
-	internal unsafe static agl.CPair* ConstructIntStringMapPair(agl.CPair* e, int keyval)
+	internal unsafe static CShortMap.CPair* ConstructShortMapPair(CShortMap.CPair* e, int keyval)
 	{
 		*(int*)e = keyval;
-		Module1.ddt((ATL.bq*)((byte*)e + 4));
 		return e;
 	}
 
-	internal unsafe static agg.CPair* ConstructStringArrayMapPair(agg.CPair* e, char* keyval)
+	internal unsafe static CStringShortMap.CPair* ConstructStringShortMapPair(CStringShortMap.CPair* e, char* keyval)
 	{
-		Module1.ddt((ATL.bq*)e, keyval);
+		Module1.ConstructString((ATL.CStringT*)e, keyval);
+		return e;
+	}
+
+	internal unsafe static CIntStringMap.CPair* ConstructIntStringMapPair(CIntStringMap.CPair* e, int keyval)
+	{
+		*(int*)e = keyval;
+		Module1.ConstructString((ATL.CStringT*)((byte*)e + 4));
+		return e;
+	}
+
+	internal unsafe static CStringArrayMap.CPair* ConstructStringArrayMapPair(CStringArrayMap.CPair* e, char* keyval)
+	{
+		Module1.ConstructString((ATL.CStringT*)e, keyval);
 		return e;
 	}
 
@@ -757,7 +757,7 @@ internal partial class Module1
 	internal unsafe static Module1.CObject* CreateObject()
 	{
 		// Allocates the 1032-byte view. If construction throws, the unwind call frees the memory
-		// through buj so the raw allocation does not leak; a failed allocation gives null without
+		// through @delete so the raw allocation does not leak; a failed allocation gives null without
 		// constructing.
 		Module1.CCAD3DCabinetView* view = (Module1.CCAD3DCabinetView*)Module1.@new((uint)sizeof(Module1.CCAD3DCabinetView));
 		bool constructed = false;
@@ -778,7 +778,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				Module1.___CxxCallUnwindDelDtor(&buj, view);
+				Module1.___CxxCallUnwindDelDtor(&@delete, view);
 			}
 		}
 		return (Module1.CObject*)result;
@@ -796,57 +796,57 @@ internal partial class Module1
 
 	internal unsafe static void OnDraw(Module1.CCAD3DCabinetView* e, Module1.CDC* pDC)
 	{
-		Module1.dnm((Module1.CCADView*)e, pDC);
+		Module1.OnDraw((Module1.CCADView*)e, pDC);
 	}
 
-	internal unsafe static void SetNaviComponent(Module1.CCAD3DCabinetView* e, int* NaviComponent, ATL.bq* infoString)
+	internal unsafe static void SetNaviComponent(Module1.CCAD3DCabinetView* e, int* NaviComponent, ATL.CStringT* infoString)
 	{
 		*(int*)((IntPtr)e + 1024) = *NaviComponent;
-		Module1.ddr((ATL.bq*)((IntPtr)e + 1028), infoString);
+		Module1.AssignString((ATL.CStringT*)((IntPtr)e + 1028), infoString);
 	}
 
-	internal unsafe static void ResetNaviComponent(Module1.CCAD3DCabinetView* e, ATL.bq* infoString)
+	internal unsafe static void ResetNaviComponent(Module1.CCAD3DCabinetView* e, ATL.CStringT* infoString)
 	{
 		*(int*)((IntPtr)e + 1024) = -500;
-		Module1.ddr((ATL.bq*)((IntPtr)e + 1028), infoString);
+		Module1.AssignString((ATL.CStringT*)((IntPtr)e + 1028), infoString);
 	}
 
 	internal unsafe static void AttachDiagramEvents(Module1.CCAD3DCabinetView* e, DiagramInterface diag, [MarshalAs(UnmanagedType.U1)] bool viewerMode)
 	{
-		// Offset 1016 holds the delegate map that ties managed handlers to this native view; cym
+		// Offset 1016 holds the delegate map that ties managed handlers to this native view; GetProxy
 		// returns the sink whose methods forward events to the view.
-		msclr.delegate_map.@internal.adm* ptr = (msclr.delegate_map.@internal.adm*)((byte*)e + 1016);
-		diag.ReloadComponents += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnReloadComponents);
-		diag.ReloadWires += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnReloadWires);
-		diag.ReloadNets += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnReloadNets);
-		diag.ReloadCables += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnReloadCables);
-		diag.DrawingShown += new EventHandler<EventArgs>(Module1.cym(ptr, e).OnDrawingShown);
-		diag.MarkComponentNotUsedOtherPage += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnMarkComponentNotUsedOtherPage);
-		diag.MarkWireNotUsedOtherPage += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnMarkWireNotUsedOtherPage);
-		diag.MarkCableNotUsedOtherPage += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnMarkCableNotUsedOtherPage);
-		diag.GoToComponent += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnGoToComponent);
-		diag.GoToWire += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnGoToWire);
-		diag.GoToCable += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnGoToCable);
+		msclr.delegate_map.@internal.delegate_proxy_factory* ptr = (msclr.delegate_map.@internal.delegate_proxy_factory*)((byte*)e + 1016);
+		diag.ReloadComponents += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnReloadComponents);
+		diag.ReloadWires += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnReloadWires);
+		diag.ReloadNets += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnReloadNets);
+		diag.ReloadCables += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnReloadCables);
+		diag.DrawingShown += new EventHandler<EventArgs>(Module1.GetProxy(ptr, e).OnDrawingShown);
+		diag.MarkComponentNotUsedOtherPage += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnMarkComponentNotUsedOtherPage);
+		diag.MarkWireNotUsedOtherPage += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnMarkWireNotUsedOtherPage);
+		diag.MarkCableNotUsedOtherPage += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnMarkCableNotUsedOtherPage);
+		diag.GoToComponent += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnGoToComponent);
+		diag.GoToWire += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnGoToWire);
+		diag.GoToCable += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnGoToCable);
 		// In viewer mode only reload, display, marking and navigation events are attached, so the
 		// diagram cannot save or load document data through this view.
 		if (!viewerMode)
 		{
-			diag.SaveDrawing += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnSaveDrawing);
-			diag.SaveComponents += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnSaveComponents);
-			diag.SaveWires += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnSaveWires);
-			diag.SaveNets += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnSaveNets);
-			diag.SaveCables += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnSaveCables);
-			diag.LoadFunctionList += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadFunctionList);
-			diag.LoadLocationList += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadLocationList);
-			diag.LoadProductList += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadProductList);
-			diag.LoadComponents += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadComponents);
-			diag.LoadWires += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadWires);
-			diag.LoadNets += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadNets);
-			diag.LoadCables += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadCables);
-			diag.LoadNextComponentsNumber += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadNextComponentsNumber);
-			diag.LoadEquipmentBrowser += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadEquipmentBrowser);
-			diag.LoadSymbolFromEquipmentDb += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnLoadSymbolFromEquipmentDb);
-			diag.SavePrint2DViews += new EventHandler<DiagramInterfaceEventArgs>(Module1.cym(ptr, e).OnSavePrint2DViews);
+			diag.SaveDrawing += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnSaveDrawing);
+			diag.SaveComponents += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnSaveComponents);
+			diag.SaveWires += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnSaveWires);
+			diag.SaveNets += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnSaveNets);
+			diag.SaveCables += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnSaveCables);
+			diag.LoadFunctionList += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadFunctionList);
+			diag.LoadLocationList += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadLocationList);
+			diag.LoadProductList += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadProductList);
+			diag.LoadComponents += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadComponents);
+			diag.LoadWires += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadWires);
+			diag.LoadNets += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadNets);
+			diag.LoadCables += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadCables);
+			diag.LoadNextComponentsNumber += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadNextComponentsNumber);
+			diag.LoadEquipmentBrowser += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadEquipmentBrowser);
+			diag.LoadSymbolFromEquipmentDb += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnLoadSymbolFromEquipmentDb);
+			diag.SavePrint2DViews += new EventHandler<DiagramInterfaceEventArgs>(Module1.GetProxy(ptr, e).OnSavePrint2DViews);
 		}
 	}
 

@@ -4,7 +4,7 @@ internal partial class Module1
 {
 	internal struct CCADView { }
 
-	internal unsafe static void dnm(Module1.CCADView* e, Module1.CDC* pDC)
+	internal unsafe static void OnDraw(Module1.CCADView* e, Module1.CDC* pDC)
 	{
 		pDC->m_drawnBy = (System.IntPtr)e;
 	}

@@ -1,4 +1,4 @@
-// Stand-in for the C runtime: operator new (@new) and delete (buj) over regions mapped below 2 GiB,
+// Stand-in for the C runtime: operator new (@new) and delete (@delete) over regions mapped below 2 GiB,
 // since the module keeps addresses in 32-bit slots; the unwind delete call and _atexit_m.
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ internal partial class Module1
 
 	internal unsafe static void* @new(uint size)
 	{
-		// Each block has a 16-byte header holding its rounded size, so buj can hand it out again.
+		// Each block has a 16-byte header holding its rounded size, so @delete can hand it out again.
 		uint rounded = (size + 15U) & ~15U;
 		lock (Module1.freeBlocks)
 		{
@@ -55,7 +55,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void buj(void* block)
+	internal unsafe static void @delete(void* block)
 	{
 		if (block == null)
 		{

@@ -9,29 +9,29 @@ using System.Runtime.InteropServices;
 namespace ATL
 {
 	// CString and its base: the address of a NUL-terminated UTF-16 buffer.
-	[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct bq { }
-	[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ek { }
+	[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct CStringT { }
+	[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct CSimpleStringT { }
 }
 
 // A gcroot: a GCHandle as int.
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ami { }
+[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct gcroot { }
 
 // Arrays: [4] data, [8] count, [12] capacity, [16] grow step.
-[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct afw { }
-[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct amg { }
-[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct dd { }
-[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct agn { }
-[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct jn { }
+[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct CStringCArray { }
+[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct CPointArray { }
+[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct CDoubleArray { }
+[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct CDataArray { }
+[StructLayout(LayoutKind.Sequential, Size = 20)] internal struct CItemArray { }
 
 // Maps: [4] the first entry, [12] the count. An entry: key [0], value [4] (8 bytes), next entry [12].
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct amj { internal struct CAssoc { } internal struct CPair { } }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct amk { internal struct CAssoc { } internal struct CPair { } }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct ame { internal struct CAssoc { } internal struct CPair { } }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct amf { internal struct CAssoc { } internal struct CPair { } }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct amh { internal struct CAssoc { } internal struct CPair { } }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct agg { internal struct CAssoc { } internal struct CPair { } }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct agj { }
-[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct agl { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CShortMap { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CIntShortMap { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CBoolMap { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CStringShortMap { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CDoubleMap { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CStringArrayMap { internal struct CAssoc { } internal struct CPair { } }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CStringMap { }
+[StructLayout(LayoutKind.Sequential, Size = 28)] internal struct CIntStringMap { internal struct CAssoc { } internal struct CPair { } }
 
 internal struct WPt
 {
@@ -115,12 +115,12 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static ATL.bq* ddt(ATL.bq* e)
+	internal unsafe static ATL.CStringT* ConstructString(ATL.CStringT* e)
 	{
-		return Module1.ddt(e, null);
+		return Module1.ConstructString(e, null);
 	}
 
-	internal unsafe static ATL.bq* ddt(ATL.bq* e, char* psz)
+	internal unsafe static ATL.CStringT* ConstructString(ATL.CStringT* e, char* psz)
 	{
 		int length = 0;
 		while (psz != null && psz[length] != '\0')
@@ -134,53 +134,53 @@ internal partial class Module1
 		return e;
 	}
 
-	internal unsafe static ATL.bq* ddr(ATL.bq* e, char* psz)
+	internal unsafe static ATL.CStringT* AssignString(ATL.CStringT* e, char* psz)
 	{
 		// The old buffer goes after the copy, so a string can be assigned its own text.
 		void* old = (void*)*(int*)e;
-		Module1.ddt(e, psz);
-		Module1.buj(old);
+		Module1.ConstructString(e, psz);
+		Module1.@delete(old);
 		return e;
 	}
 
-	internal unsafe static ATL.bq* ddr(ATL.bq* e, ATL.bq* stringSrc)
+	internal unsafe static ATL.CStringT* AssignString(ATL.CStringT* e, ATL.CStringT* stringSrc)
 	{
-		return Module1.ddr(e, Module1.ddu((ATL.ek*)stringSrc));
+		return Module1.AssignString(e, Module1.GetString((ATL.CSimpleStringT*)stringSrc));
 	}
 
-	internal unsafe static void dds(ATL.bq* e)
+	internal unsafe static void DestroyString(ATL.CStringT* e)
 	{
-		Module1.buj((void*)*(int*)e);
+		Module1.@delete((void*)*(int*)e);
 		*(int*)e = 0;
 	}
 
-	internal unsafe static char* ddu(ATL.ek* e)
+	internal unsafe static char* GetString(ATL.CSimpleStringT* e)
 	{
 		return (char*)*(int*)e;
 	}
 
-	internal unsafe static int dga(ATL.bq* e, char* psz)
+	internal unsafe static int CompareString(ATL.CStringT* e, char* psz)
 	{
-		return string.CompareOrdinal(new string(Module1.ddu((ATL.ek*)e)), new string(psz));
+		return string.CompareOrdinal(new string(Module1.GetString((ATL.CSimpleStringT*)e)), new string(psz));
 	}
 
-	internal unsafe static WPt* dfg(WPt* e, WPt* src)
+	internal unsafe static WPt* AssignPoint(WPt* e, WPt* src)
 	{
 		*e = *src;
 		return e;
 	}
 
-	internal unsafe static void crt(amg* e, int nNewSize, int nGrowBy)
+	internal unsafe static void PointArraySetSize(CPointArray* e, int nNewSize, int nGrowBy)
 	{
 		Module1.SetArraySize(e, nNewSize, nGrowBy, 16);
 	}
 
-	internal unsafe static void crz(dd* e, int nNewSize, int nGrowBy)
+	internal unsafe static void DoubleArraySetSize(CDoubleArray* e, int nNewSize, int nGrowBy)
 	{
 		Module1.SetArraySize(e, nNewSize, nGrowBy, 8);
 	}
 
-	internal unsafe static void css(agn* e, int nNewSize, int nGrowBy)
+	internal unsafe static void DataArraySetSize(CDataArray* e, int nNewSize, int nGrowBy)
 	{
 		Module1.SetArraySize(e, nNewSize, nGrowBy, 4);
 	}
@@ -203,7 +203,7 @@ internal partial class Module1
 			int capacity = Math.Max(nNewSize, count + *(int*)(array + 16));
 			byte* grown = (byte*)Module1.@new((uint)(capacity * elementSize));
 			Buffer.MemoryCopy(data, grown, (long)capacity * elementSize, (long)count * elementSize);
-			Module1.buj(data);
+			Module1.@delete(data);
 			data = grown;
 			*(int*)(array + 4) = (int)data;
 			*(int*)(array + 12) = capacity;
@@ -241,88 +241,88 @@ internal partial class Module1
 
 	internal unsafe static byte* StringMapEntry(void* e, char* key, out bool added)
 	{
-		return Module1.MapEntry(e, &key, (delegate*<void*, void*, int>)(delegate*<ATL.bq*, char**, int>)(&CompareStringKeys), out added);
+		return Module1.MapEntry(e, &key, (delegate*<void*, void*, int>)(delegate*<ATL.CStringT*, char**, int>)(&CompareStringKeys), out added);
 	}
 
-	internal unsafe static short* crw(amj* e, int key)
+	internal unsafe static short* ShortMapItem(CShortMap* e, int key)
 	{
 		byte* entry = Module1.IntMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructShortMapAssoc((amj.CAssoc*)entry, key);
+			Module1.ConstructShortMapAssoc((CShortMap.CAssoc*)entry, key);
 		}
 		return (short*)(entry + 4);
 	}
 
-	internal unsafe static short* csv(amk* e, int key)
+	internal unsafe static short* IntShortMapItem(CIntShortMap* e, int key)
 	{
 		byte* entry = Module1.IntMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructIntShortMapAssoc((amk.CAssoc*)entry, key);
+			Module1.ConstructIntShortMapAssoc((CIntShortMap.CAssoc*)entry, key);
 		}
 		return (short*)(entry + 4);
 	}
 
-	internal unsafe static bool* csg(ame* e, int key)
+	internal unsafe static bool* BoolMapItem(CBoolMap* e, int key)
 	{
 		byte* entry = Module1.IntMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructBoolMapAssoc((ame.CAssoc*)entry, key);
+			Module1.ConstructBoolMapAssoc((CBoolMap.CAssoc*)entry, key);
 		}
 		return (bool*)(entry + 4);
 	}
 
-	internal unsafe static ATL.bq* csp(agl* e, int key)
+	internal unsafe static ATL.CStringT* IntStringMapItem(CIntStringMap* e, int key)
 	{
 		byte* entry = Module1.IntMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructIntStringMapAssoc((agl.CAssoc*)entry, key);
+			Module1.ConstructIntStringMapAssoc((CIntStringMap.CAssoc*)entry, key);
 		}
-		return (ATL.bq*)(entry + 4);
+		return (ATL.CStringT*)(entry + 4);
 	}
 
-	internal unsafe static short* cse(amf* e, char* key)
+	internal unsafe static short* StringShortMapItem(CStringShortMap* e, char* key)
 	{
 		byte* entry = Module1.StringMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructStringShortMapAssoc((amf.CAssoc*)entry, key);
+			Module1.ConstructStringShortMapAssoc((CStringShortMap.CAssoc*)entry, key);
 		}
 		return (short*)(entry + 4);
 	}
 
-	internal unsafe static double* csj(amh* e, char* key)
+	internal unsafe static double* DoubleMapItem(CDoubleMap* e, char* key)
 	{
 		byte* entry = Module1.StringMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructDoubleMapAssoc((amh.CAssoc*)entry, key);
+			Module1.ConstructDoubleMapAssoc((CDoubleMap.CAssoc*)entry, key);
 		}
 		return (double*)(entry + 4);
 	}
 
-	internal unsafe static int* csc(agg* e, char* key)
+	internal unsafe static int* StringArrayMapItem(CStringArrayMap* e, char* key)
 	{
 		byte* entry = Module1.StringMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ConstructStringArrayMapAssoc((agg.CAssoc*)entry, key);
+			Module1.ConstructStringArrayMapAssoc((CStringArrayMap.CAssoc*)entry, key);
 		}
 		return (int*)(entry + 4);
 	}
 
-	internal unsafe static ATL.bq* csm(agj* e, char* key)
+	internal unsafe static ATL.CStringT* StringMapItem(CStringMap* e, char* key)
 	{
 		byte* entry = Module1.StringMapEntry(e, key, out bool added);
 		if (added)
 		{
-			Module1.ddt((ATL.bq*)entry, key);
-			Module1.ddt((ATL.bq*)(entry + 4));
+			Module1.ConstructString((ATL.CStringT*)entry, key);
+			Module1.ConstructString((ATL.CStringT*)(entry + 4));
 		}
-		return (ATL.bq*)(entry + 4);
+		return (ATL.CStringT*)(entry + 4);
 	}
 
 	internal unsafe static Stream ArchiveStream(CArchive* ar)
@@ -330,14 +330,14 @@ internal partial class Module1
 		return (Stream)GCHandle.FromIntPtr(new IntPtr(ar->m_stream)).Target;
 	}
 
-	internal unsafe static void dea(CArchive* ar, void* lpBuf, uint nMax)
+	internal unsafe static void ArchiveWrite(CArchive* ar, void* lpBuf, uint nMax)
 	{
 		byte[] bytes = new byte[nMax];
 		Marshal.Copy((IntPtr)lpBuf, bytes, 0, (int)nMax);
 		Module1.ArchiveStream(ar).Write(bytes, 0, (int)nMax);
 	}
 
-	internal unsafe static uint ddz(CArchive* ar, void* lpBuf, uint nMax)
+	internal unsafe static uint ArchiveRead(CArchive* ar, void* lpBuf, uint nMax)
 	{
 		byte[] bytes = new byte[nMax];
 		int total = 0;
@@ -349,15 +349,15 @@ internal partial class Module1
 		return (uint)total;
 	}
 
-	internal unsafe static void dec(CArchive* ar, uint dwCount)
+	internal unsafe static void ArchiveWriteCount(CArchive* ar, uint dwCount)
 	{
-		Module1.dea(ar, &dwCount, 4U);
+		Module1.ArchiveWrite(ar, &dwCount, 4U);
 	}
 
-	internal unsafe static uint deb(CArchive* ar)
+	internal unsafe static uint ArchiveReadCount(CArchive* ar)
 	{
 		uint count = 0U;
-		if (Module1.ddz(ar, &count, 4U) != 4U)
+		if (Module1.ArchiveRead(ar, &count, 4U) != 4U)
 		{
 			Module1.AfxThrowArchiveException(3, null);
 		}

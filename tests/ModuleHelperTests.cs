@@ -27,7 +27,7 @@ public unsafe class ModuleHelperTests
 	[Fact]
 	public void AllocHandleThenFreeHandleLeavesTheSlotEmpty()
 	{
-		ami* slot = (ami*)Module1.@new(4U);
+		gcroot* slot = (gcroot*)Module1.@new(4U);
 		Module1.AllocHandle(slot);
 		Assert.NotEqual(0, *(int*)slot);
 		Module1.FreeHandle(slot);
@@ -37,9 +37,9 @@ public unsafe class ModuleHelperTests
 	[Fact]
 	public void StringsCompareByTheirExactText()
 	{
-		ATL.bq* left = Module1.ddt((ATL.bq*)Module1.@new(4U), Native.Text("Cabinet"));
-		ATL.bq* same = Module1.ddt((ATL.bq*)Module1.@new(4U), Native.Text("Cabinet"));
-		ATL.bq* lower = Module1.ddt((ATL.bq*)Module1.@new(4U), Native.Text("cabinet"));
+		ATL.CStringT* left = Module1.ConstructString((ATL.CStringT*)Module1.@new(4U), Native.Text("Cabinet"));
+		ATL.CStringT* same = Module1.ConstructString((ATL.CStringT*)Module1.@new(4U), Native.Text("Cabinet"));
+		ATL.CStringT* lower = Module1.ConstructString((ATL.CStringT*)Module1.@new(4U), Native.Text("cabinet"));
 		Assert.True(Module1.StringEquals(left, Native.Text("Cabinet")));
 		Assert.False(Module1.StringEquals(left, Native.Text("cabinet")));
 		Assert.True(Module1.StringEquals(left, same));
@@ -53,10 +53,10 @@ public unsafe class ModuleHelperTests
 	[Fact]
 	public void StringArrayElementsAreReachedWithinTheCount()
 	{
-		afw* array = (afw*)Module1.@new(20U);
-		ATL.bq* data = (ATL.bq*)Module1.@new(8U);
-		Module1.ddt(data, Native.Text("A"));
-		Module1.ddt(data + 1, Native.Text("B"));
+		CStringCArray* array = (CStringCArray*)Module1.@new(20U);
+		ATL.CStringT* data = (ATL.CStringT*)Module1.@new(8U);
+		Module1.ConstructString(data, Native.Text("A"));
+		Module1.ConstructString(data + 1, Native.Text("B"));
 		*(int*)((byte*)array + 4) = (int)data;
 		*(int*)((byte*)array + 8) = 2;
 		Assert.Equal(2, Module1.GetStringArraySize(array));
@@ -69,7 +69,7 @@ public unsafe class ModuleHelperTests
 	[Fact]
 	public void PointArrayGrowsOnSetAtGrowAndSerializes()
 	{
-		amg* points = (amg*)Module1.@new(20U);
+		CPointArray* points = (CPointArray*)Module1.@new(20U);
 		WPt* point = (WPt*)Module1.@new(16U);
 		*point = new WPt { x = 1.5, y = -2.0 };
 		Module1.PointArraySetAtGrow(points, 2, point);
@@ -85,7 +85,7 @@ public unsafe class ModuleHelperTests
 		Module1.SerializePointArray(points, &store);
 		stream.Position = 0L;
 		CArchive load = new CArchive(stream, 1);
-		amg* copy = (amg*)Module1.@new(20U);
+		CPointArray* copy = (CPointArray*)Module1.@new(20U);
 		Module1.SerializePointArray(copy, &load);
 		Assert.Equal(3, Module1.GetPointArraySize(copy));
 		Assert.Equal(1.5, Module1.PointArrayGetAt(copy, 2)->x);
@@ -101,7 +101,7 @@ public unsafe class ModuleHelperTests
 		writer.Write(4.0);
 		stream.Position = 0L;
 		CArchive load = new CArchive(stream, 1);
-		dd* doubles = (dd*)Module1.@new(20U);
+		CDoubleArray* doubles = (CDoubleArray*)Module1.@new(20U);
 		Module1.SerializeDoubleArray(doubles, &load);
 		Assert.Equal(0.25, *Module1.DoubleArrayGetAt(doubles, 0));
 		Assert.Equal(4.0, *Module1.DoubleArrayElementAt(doubles, 1));
@@ -125,7 +125,7 @@ public unsafe class ModuleHelperTests
 	public void DataArrayLoadsItsSlotsAndCountsItems()
 	{
 		CArchive load = new CArchive(new MemoryStream(new byte[] { 2, 0, 0, 0, 7, 0, 0, 0, 9, 0, 0, 0 }), 1);
-		agn* data = (agn*)Module1.@new(20U);
+		CDataArray* data = (CDataArray*)Module1.@new(20U);
 		Module1.SerializeDataArray(data, &load);
 		Assert.Equal(7, *(int*)Module1.DataArrayGetAt(data, 0));
 		Assert.Equal(9, *(int*)Module1.DataArrayElementAt(data, 1));
@@ -135,7 +135,7 @@ public unsafe class ModuleHelperTests
 		Module1.SerializeDataArray(data, &store);
 		Assert.Equal(12, stored.Length);
 
-		jn* items = (jn*)Module1.@new(20U);
+		CItemArray* items = (CItemArray*)Module1.@new(20U);
 		*(int*)((byte*)items + 8) = 4;
 		Assert.Equal(4, Module1.GetItemCount(items));
 	}
@@ -143,52 +143,52 @@ public unsafe class ModuleHelperTests
 	[Fact]
 	public void MapsKeepOneEntryPerKeyWithTheNewerValue()
 	{
-		amj* shortMap = (amj*)Module1.@new(28U);
+		CShortMap* shortMap = (CShortMap*)Module1.@new(28U);
 		Module1.SetShortMapValue(shortMap, 5, 1);
 		Module1.SetShortMapValue(shortMap, 5, 2);
 		Module1.SetShortMapValue(shortMap, 6, 3);
 		Assert.Equal(2, Module1.GetShortMapCount(shortMap));
-		Assert.Equal(2, *Module1.crw(shortMap, 5));
-		amk* intShortMap = (amk*)Module1.@new(28U);
+		Assert.Equal(2, *Module1.ShortMapItem(shortMap, 5));
+		CIntShortMap* intShortMap = (CIntShortMap*)Module1.@new(28U);
 		Module1.SetIntShortMapValue(intShortMap, 5, 1);
 		Module1.SetIntShortMapValue(intShortMap, 5, 2);
 		Assert.Equal(1, *(int*)((byte*)intShortMap + 12));
-		Assert.Equal(2, *Module1.csv(intShortMap, 5));
-		ame* boolMap = (ame*)Module1.@new(28U);
+		Assert.Equal(2, *Module1.IntShortMapItem(intShortMap, 5));
+		CBoolMap* boolMap = (CBoolMap*)Module1.@new(28U);
 		Module1.SetBoolMapValue(boolMap, 5, true);
 		Module1.SetBoolMapValue(boolMap, 5, false);
 		Assert.Equal(1, Module1.GetBoolMapCount(boolMap));
-		Assert.False(*Module1.csg(boolMap, 5));
-		agl* intStringMap = (agl*)Module1.@new(28U);
+		Assert.False(*Module1.BoolMapItem(boolMap, 5));
+		CIntStringMap* intStringMap = (CIntStringMap*)Module1.@new(28U);
 		Module1.SetIntStringMapValue(intStringMap, 5, Native.Text("a"));
 		Module1.SetIntStringMapValue(intStringMap, 5, Native.Text("b"));
 		Assert.Equal(1, Module1.GetIntStringMapCount(intStringMap));
-		Assert.True(Module1.StringEquals(Module1.csp(intStringMap, 5), Native.Text("b")));
+		Assert.True(Module1.StringEquals(Module1.IntStringMapItem(intStringMap, 5), Native.Text("b")));
 
 		// String keys match by text, whatever buffer holds them.
-		amf* stringShortMap = (amf*)Module1.@new(28U);
+		CStringShortMap* stringShortMap = (CStringShortMap*)Module1.@new(28U);
 		Module1.SetStringShortMapValue(stringShortMap, Native.Text("K1"), 1);
 		Module1.SetStringShortMapValue(stringShortMap, Native.Text("K1"), 2);
 		Assert.Equal(1, *(int*)((byte*)stringShortMap + 12));
-		Assert.Equal(2, *Module1.cse(stringShortMap, Native.Text("K1")));
-		amh* doubleMap = (amh*)Module1.@new(28U);
+		Assert.Equal(2, *Module1.StringShortMapItem(stringShortMap, Native.Text("K1")));
+		CDoubleMap* doubleMap = (CDoubleMap*)Module1.@new(28U);
 		Module1.SetDoubleMapValue(doubleMap, Native.Text("K1"), 1.0);
 		Module1.SetDoubleMapValue(doubleMap, Native.Text("K1"), 2.5);
 		Assert.Equal(1, *(int*)((byte*)doubleMap + 12));
-		Assert.Equal(2.5, *Module1.csj(doubleMap, Native.Text("K1")));
-		agg* arrayMap = (agg*)Module1.@new(28U);
+		Assert.Equal(2.5, *Module1.DoubleMapItem(doubleMap, Native.Text("K1")));
+		CStringArrayMap* arrayMap = (CStringArrayMap*)Module1.@new(28U);
 		Assert.True(Module1.GetStringArrayMapStartPosition(arrayMap) == null);
 		Module1.SetStringArrayMapValue(arrayMap, Native.Text("K1"), (CStringArray*)0x100);
 		Module1.SetStringArrayMapValue(arrayMap, Native.Text("K1"), (CStringArray*)0x200);
 		Assert.Equal(1, *(int*)((byte*)arrayMap + 12));
-		Assert.Equal(0x200, *Module1.csc(arrayMap, Native.Text("K1")));
+		Assert.Equal(0x200, *Module1.StringArrayMapItem(arrayMap, Native.Text("K1")));
 		Assert.True(Module1.GetStringArrayMapStartPosition(arrayMap) == (__POSITION*)(-1));
-		agj* stringMap = (agj*)Module1.@new(28U);
+		CStringMap* stringMap = (CStringMap*)Module1.@new(28U);
 		Assert.True(Module1.GetStringMapStartPosition(stringMap) == null);
 		Module1.SetStringMapValue(stringMap, Native.Text("K1"), Native.Text("a"));
 		Module1.SetStringMapValue(stringMap, Native.Text("K1"), Native.Text("b"));
 		Assert.Equal(1, *(int*)((byte*)stringMap + 12));
-		Assert.True(Module1.StringEquals(Module1.csm(stringMap, Native.Text("K1")), Native.Text("b")));
+		Assert.True(Module1.StringEquals(Module1.StringMapItem(stringMap, Native.Text("K1")), Native.Text("b")));
 		Assert.True(Module1.GetStringMapStartPosition(stringMap) == (__POSITION*)(-1));
 	}
 
@@ -198,14 +198,14 @@ public unsafe class ModuleHelperTests
 		byte* entry = (byte*)Module1.@new(16U);
 		int* nine = (int*)Module1.@new(4U);
 		*nine = 9;
-		Module1.ConstructIntStringMapPair((agl.CPair*)entry, 9);
+		Module1.ConstructIntStringMapPair((CIntStringMap.CPair*)entry, 9);
 		Assert.Equal(1, Module1.CompareIntKeys((int*)entry, nine));
-		Assert.True(Module1.StringEquals((ATL.bq*)(entry + 4), Native.Text("")));
-		Module1.DestroyIntStringMapPair((agl.CPair*)entry);
-		Module1.ConstructDoubleMapAssoc((amh.CAssoc*)entry, Native.Text("K"));
-		Assert.True(Module1.StringEquals((ATL.bq*)entry, Native.Text("K")));
-		Module1.DestroyDoubleMapAssoc((amh.CAssoc*)entry);
-		Module1.ConstructShortMapPair((amj.CPair*)entry, 8);
+		Assert.True(Module1.StringEquals((ATL.CStringT*)(entry + 4), Native.Text("")));
+		Module1.DestroyIntStringMapPair((CIntStringMap.CPair*)entry);
+		Module1.ConstructDoubleMapAssoc((CDoubleMap.CAssoc*)entry, Native.Text("K"));
+		Assert.True(Module1.StringEquals((ATL.CStringT*)entry, Native.Text("K")));
+		Module1.DestroyDoubleMapAssoc((CDoubleMap.CAssoc*)entry);
+		Module1.ConstructShortMapPair((CShortMap.CPair*)entry, 8);
 		Assert.Equal(0, Module1.CompareInts((int*)entry, nine));
 		Assert.Throws<CInvalidArgException>(() => Module1.CompareInts(null, nine));
 		Assert.Throws<CInvalidArgException>(() => Module1.CompareStringKeys(null, (char**)nine));

@@ -16,7 +16,7 @@ public unsafe class ViewTests
 		Assert.Equal(1032, runtimeClass->m_nObjectSize);
 		Module1.CCAD3DCabinetView* view = ViewTests.NewView();
 		Assert.Equal(-500, *(int*)((byte*)view + 1024));
-		Assert.True(Module1.StringEquals((ATL.bq*)((byte*)view + 1028), Native.Text("")));
+		Assert.True(Module1.StringEquals((ATL.CStringT*)((byte*)view + 1028), Native.Text("")));
 		Assert.True(Module1.GetDocument(view) == null);
 	}
 
@@ -26,12 +26,12 @@ public unsafe class ViewTests
 		Module1.CCAD3DCabinetView* view = ViewTests.NewView();
 		int* component = (int*)Module1.@new(4U);
 		*component = 12;
-		Module1.SetNaviComponent(view, component, Module1.ddt((ATL.bq*)Module1.@new(4U), Native.Text("-K12")));
+		Module1.SetNaviComponent(view, component, Module1.ConstructString((ATL.CStringT*)Module1.@new(4U), Native.Text("-K12")));
 		Assert.Equal(12, *(int*)((byte*)view + 1024));
-		Assert.True(Module1.StringEquals((ATL.bq*)((byte*)view + 1028), Native.Text("-K12")));
-		Module1.ResetNaviComponent(view, Module1.ddt((ATL.bq*)Module1.@new(4U)));
+		Assert.True(Module1.StringEquals((ATL.CStringT*)((byte*)view + 1028), Native.Text("-K12")));
+		Module1.ResetNaviComponent(view, Module1.ConstructString((ATL.CStringT*)Module1.@new(4U)));
 		Assert.Equal(-500, *(int*)((byte*)view + 1024));
-		Assert.True(Module1.StringEquals((ATL.bq*)((byte*)view + 1028), Native.Text("")));
+		Assert.True(Module1.StringEquals((ATL.CStringT*)((byte*)view + 1028), Native.Text("")));
 	}
 
 	[Fact]
