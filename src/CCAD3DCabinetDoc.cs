@@ -113,22 +113,22 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void cmc(Module1.CCAD3DCabinetDoc* e, List<string> functionList)
+	internal unsafe static void LoadFunctionList(Module1.CCAD3DCabinetDoc* e, List<string> functionList)
 	{
 		Module1.LoadAspects(e, '=', functionList);
 	}
 
-	internal unsafe static void cmd(Module1.CCAD3DCabinetDoc* e, List<string> locationList)
+	internal unsafe static void LoadLocationList(Module1.CCAD3DCabinetDoc* e, List<string> locationList)
 	{
 		Module1.LoadAspects(e, '+', locationList);
 	}
 
-	internal unsafe static void cme(Module1.CCAD3DCabinetDoc* e, List<string> productList)
+	internal unsafe static void LoadProductList(Module1.CCAD3DCabinetDoc* e, List<string> productList)
 	{
 		Module1.LoadAspects(e, '-', productList);
 	}
 
-	internal unsafe static int cnm(Module1.CCAD3DCabinetDoc* e)
+	internal unsafe static int GetNextComponentsNumber(Module1.CCAD3DCabinetDoc* e)
 	{
 		int highest = 0;
 		foreach (string item in Module1.DocumentPages(e, "Component").Values.SelectMany(items => items))
@@ -143,87 +143,87 @@ internal partial class Module1
 		return highest + 1;
 	}
 
-	internal unsafe static void cmf(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void LoadComponents(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.LoadItems(e, "Component", args);
 	}
 
-	internal unsafe static void cmm(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void LoadWires(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.LoadItems(e, "Wire", args);
 	}
 
-	internal unsafe static void cmo(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void LoadNets(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.LoadItems(e, "Net", args);
 	}
 
-	internal unsafe static void cmp(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void LoadCables(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.LoadItems(e, "Cable", args);
 	}
 
-	internal unsafe static void cmq(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void LoadEquipmentBrowser(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		args.Items.AddRange(EquipmentDatabase.Products());
 	}
 
-	internal unsafe static void cnr(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void LoadSymbolFromEquipmentDb(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		args.Symbol = EquipmentDatabase.Symbol(args.Product);
 	}
 
-	internal unsafe static void cms(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void SavePrint2DViews(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.SaveItems(e, "Print2DView", args);
 	}
 
-	internal unsafe static void cmt(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void SaveDrawing(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.SaveItems(e, "Drawing", args);
 	}
 
-	internal unsafe static void cmu(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void SaveComponents(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.SaveItems(e, "Component", args);
 	}
 
-	internal unsafe static void cmv(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void SaveWires(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.SaveItems(e, "Wire", args);
 	}
 
-	internal unsafe static void cmw(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void SaveNets(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.SaveItems(e, "Net", args);
 	}
 
-	internal unsafe static void cmx(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void SaveCables(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.SaveItems(e, "Cable", args);
 	}
 
-	internal unsafe static void cmy(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void ReloadComponents(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.ReloadItems(e, "Component", args);
 	}
 
-	internal unsafe static void cmz(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void ReloadWires(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.ReloadItems(e, "Wire", args);
 	}
 
-	internal unsafe static void cna(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void ReloadNets(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.ReloadItems(e, "Net", args);
 	}
 
-	internal unsafe static void cnb(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void ReloadCables(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.ReloadItems(e, "Cable", args);
 	}
 
-	internal unsafe static void cnc(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
+	internal unsafe static void GoToComponent(Module1.CCAD3DCabinetDoc* e, DiagramInterfaceEventArgs args)
 	{
 		Module1.GoToItem(e, "Component", args.PageId, args.ExternalComponentId);
 	}

@@ -4,7 +4,7 @@ using CADInterface;
 
 internal partial class Module1
 {
-	internal static bool avx;
+	internal static bool messageMapBuilt;
 
 	private unsafe static Module1.AFX_MSGMAP* messageMap;
 
@@ -161,7 +161,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static Module1.CCAD3DCabinetView* cwv(Module1.CCAD3DCabinetView* e)
+	internal unsafe static Module1.CCAD3DCabinetView* ConstructView(Module1.CCAD3DCabinetView* e)
 	{
 		*(int*)((IntPtr)e + 32) = 0;
 		*(Module1.CCAD3DCabinetDoc**)((IntPtr)e + 128) = null;
@@ -171,7 +171,7 @@ internal partial class Module1
 		return e;
 	}
 
-	internal unsafe static Module1.CRuntimeClass* dnl()
+	internal unsafe static Module1.CRuntimeClass* ViewRuntimeClass()
 	{
 		// Made on first use and kept for the life of the process, like MFC's static class object.
 		if (Module1.classCCAD3DCabinetView == null)
@@ -185,9 +185,9 @@ internal partial class Module1
 		return Module1.classCCAD3DCabinetView;
 	}
 
-	internal unsafe static void bvn()
+	internal unsafe static void BuildMessageMap()
 	{
-		if (!Module1.avx)
+		if (!Module1.messageMapBuilt)
 		{
 			// The view's message handlers are not in this module, so the entry table holds only the
 			// zeroed end marker; the base map is the CAD system's, so the link stays empty.
@@ -197,12 +197,12 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static Module1.AFX_MSGMAP* cwz()
+	internal unsafe static Module1.AFX_MSGMAP* GetThisMessageMap()
 	{
 		return Module1.messageMap;
 	}
 
-	internal unsafe static void cwi()
+	internal unsafe static void FreeMessageMap()
 	{
 		if (Module1.messageMap != null)
 		{
@@ -210,7 +210,7 @@ internal partial class Module1
 			Module1.@delete(Module1.messageMap);
 			Module1.messageMap = null;
 		}
-		Module1.avx = false;
+		Module1.messageMapBuilt = false;
 	}
 
 	internal unsafe static void HandleDrawingShown(Module1.CCAD3DCabinetView* h, object sender, EventArgs e)

@@ -83,23 +83,23 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void SerializePointArray(CPointArray* e, CArchive* A_0)
+	internal unsafe static void SerializePointArray(CPointArray* e, CArchive* ar)
 	{
 		// Bit 1 of the archive field at offset 24 selects loading; clear means storing. The count
 		// is written first when storing, and on loading it is read first and the array resized to
 		// it before the raw elements are read, so both sides agree on the element count.
-		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
-			Module1.ArchiveWriteCount(A_0, (uint)(*(int*)((IntPtr)e + 8)));
+			Module1.ArchiveWriteCount(ar, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
-			uint nCount = Module1.ArchiveReadCount(A_0);
+			uint nCount = Module1.ArchiveReadCount(ar);
 			// Passing -1 as the growth step leaves growth behavior to PointArraySetSize; the resize must happen
 			// before SerializePoints, which reads into the existing buffer.
 			Module1.PointArraySetSize(e, (int)nCount, -1);
 		}
-		Module1.SerializePoints(A_0, (WPt*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
+		Module1.SerializePoints(ar, (WPt*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
 	internal unsafe static int GetShortMapCount(CShortMap* e)
@@ -128,18 +128,18 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void SerializeDoubleArray(CDoubleArray* e, CArchive* A_0)
+	internal unsafe static void SerializeDoubleArray(CDoubleArray* e, CArchive* ar)
 	{
-		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
-			Module1.ArchiveWriteCount(A_0, (uint)(*(int*)((IntPtr)e + 8)));
+			Module1.ArchiveWriteCount(ar, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
-			uint nCount = Module1.ArchiveReadCount(A_0);
+			uint nCount = Module1.ArchiveReadCount(ar);
 			Module1.DoubleArraySetSize(e, (int)nCount, -1);
 		}
-		Module1.SerializeDoubles(A_0, (double*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
+		Module1.SerializeDoubles(ar, (double*)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
 	internal unsafe static void SetStringArrayMapValue(CStringArrayMap* e, char* key, CStringArray* newValue)
@@ -216,18 +216,18 @@ internal partial class Module1
 		return null;
 	}
 
-	internal unsafe static void SerializeDataArray(CDataArray* e, CArchive* A_0)
+	internal unsafe static void SerializeDataArray(CDataArray* e, CArchive* ar)
 	{
-		if ((*(int*)((IntPtr)A_0 + 24) & 1) == 0)
+		if ((*(int*)((IntPtr)ar + 24) & 1) == 0)
 		{
-			Module1.ArchiveWriteCount(A_0, (uint)(*(int*)((IntPtr)e + 8)));
+			Module1.ArchiveWriteCount(ar, (uint)(*(int*)((IntPtr)e + 8)));
 		}
 		else
 		{
-			uint nCount = Module1.ArchiveReadCount(A_0);
+			uint nCount = Module1.ArchiveReadCount(ar);
 			Module1.DataArraySetSize(e, (int)nCount, -1);
 		}
-		Module1.SerializeDataPointers(A_0, (CData**)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
+		Module1.SerializeDataPointers(ar, (CData**)(*(int*)((IntPtr)e + 4)), *(int*)((IntPtr)e + 8));
 	}
 
 	internal unsafe static void SetIntShortMapValue(CIntShortMap* e, int key, short newValue)
@@ -723,15 +723,15 @@ internal partial class Module1
 
 	internal unsafe static void RegisterCleanup()
 	{
-		// Registers cwi to run at process or module exit.
-		Module1._atexit_m(&cwi);
+		// Registers FreeMessageMap to run at process or module exit.
+		Module1._atexit_m(&FreeMessageMap);
 	}
 
 	internal unsafe static void InitializeMessageMap()
 	{
-		Module1.bvn();
-		// The flag is set after bvn so the setup runs only once.
-		Module1.avx = true;
+		Module1.BuildMessageMap();
+		// The flag is set after BuildMessageMap so the setup runs only once.
+		Module1.messageMapBuilt = true;
 	}
 
 	internal unsafe static void DoDataExchange(Module1.CWnd* e, Module1.CDataExchange* pDX)
@@ -766,7 +766,7 @@ internal partial class Module1
 		{
 			if (view != null)
 			{
-				result = Module1.cwv(view);
+				result = Module1.ConstructView(view);
 			}
 			else
 			{
@@ -786,12 +786,12 @@ internal partial class Module1
 
 	internal unsafe static Module1.CRuntimeClass* GetThisClass()
 	{
-		return Module1.dnl();
+		return Module1.ViewRuntimeClass();
 	}
 
 	internal unsafe static Module1.AFX_MSGMAP* GetMessageMap(Module1.CCAD3DCabinetView* e)
 	{
-		return Module1.cwz();
+		return Module1.GetThisMessageMap();
 	}
 
 	internal unsafe static void OnDraw(Module1.CCAD3DCabinetView* e, Module1.CDC* pDC)
@@ -852,104 +852,104 @@ internal partial class Module1
 
 	internal unsafe static void HandleLoadFunctionList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmc(Module1.GetDocument(h), e.FunctionList);
+		Module1.LoadFunctionList(Module1.GetDocument(h), e.FunctionList);
 	}
 
 	internal unsafe static void HandleLoadLocationList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmd(Module1.GetDocument(h), e.LocationList);
+		Module1.LoadLocationList(Module1.GetDocument(h), e.LocationList);
 	}
 
 	internal unsafe static void HandleLoadProductList(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cme(Module1.GetDocument(h), e.ProductList);
+		Module1.LoadProductList(Module1.GetDocument(h), e.ProductList);
 	}
 
 	internal unsafe static void HandleLoadComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmf(Module1.GetDocument(h), e);
+		Module1.LoadComponents(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmm(Module1.GetDocument(h), e);
+		Module1.LoadWires(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmo(Module1.GetDocument(h), e);
+		Module1.LoadNets(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmp(Module1.GetDocument(h), e);
+		Module1.LoadCables(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadNextComponentsNumber(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
 		// The handler fills the event argument so the diagram receives the next component number
 		// as a return value.
-		e.NextComponentsNumber = Module1.cnm(Module1.GetDocument(h));
+		e.NextComponentsNumber = Module1.GetNextComponentsNumber(Module1.GetDocument(h));
 	}
 
 	internal unsafe static void HandleLoadEquipmentBrowser(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmq(Module1.GetDocument(h), e);
+		Module1.LoadEquipmentBrowser(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleLoadSymbolFromEquipmentDb(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cnr(Module1.GetDocument(h), e);
+		Module1.LoadSymbolFromEquipmentDb(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSavePrint2DViews(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cms(Module1.GetDocument(h), e);
+		Module1.SavePrint2DViews(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveDrawing(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmt(Module1.GetDocument(h), e);
+		Module1.SaveDrawing(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmu(Module1.GetDocument(h), e);
+		Module1.SaveComponents(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmv(Module1.GetDocument(h), e);
+		Module1.SaveWires(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmw(Module1.GetDocument(h), e);
+		Module1.SaveNets(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleSaveCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmx(Module1.GetDocument(h), e);
+		Module1.SaveCables(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadComponents(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmy(Module1.GetDocument(h), e);
+		Module1.ReloadComponents(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadWires(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cmz(Module1.GetDocument(h), e);
+		Module1.ReloadWires(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadNets(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cna(Module1.GetDocument(h), e);
+		Module1.ReloadNets(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleReloadCables(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
 	{
-		Module1.cnb(Module1.GetDocument(h), e);
+		Module1.ReloadCables(Module1.GetDocument(h), e);
 	}
 
 	internal unsafe static void HandleGoToComponent(Module1.CCAD3DCabinetView* h, object sender, DiagramInterfaceEventArgs e)
@@ -960,7 +960,7 @@ internal partial class Module1
 		if (e.PageId != 0L && !string.IsNullOrEmpty(e.ExternalComponentId))
 		{
 			((DiagramInterface)sender)?.CloseApplication();
-			Module1.cnc(Module1.GetDocument(h), e);
+			Module1.GoToComponent(Module1.GetDocument(h), e);
 		}
 	}
 }

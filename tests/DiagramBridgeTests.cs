@@ -118,7 +118,7 @@ public unsafe class DiagramBridgeTests
 		this.Attach(true);
 		this.Raise("SaveComponents", 1L, "=P1-K1");
 		this.Raise("SavePrint2DViews", 1L, "Front");
-		Module1.cmu(this.document, this.Raise("SaveDrawing", 1L, "=P1-K2"));
+		Module1.SaveComponents(this.document, this.Raise("SaveDrawing", 1L, "=P1-K2"));
 		Assert.Equal(new[] { "=P1-K2" }, this.Raise("ReloadComponents", 1L).Items);
 		Assert.Empty(Module1.DocumentPages(this.document, "Print2DView"));
 		this.diagram.Raise("DrawingShown", EventArgs.Empty);

@@ -43,7 +43,7 @@ public unsafe class ViewTests
 		Module1.InitializeMessageMap();
 		Assert.True(map != null && Module1.GetMessageMap(view) == map);
 		Assert.Equal(Native.Bytes((byte*)Module1.@new(24U), 24), Native.Bytes((byte*)map->lpEntries, 24));
-		Module1.cwi();
+		Module1.FreeMessageMap();
 		Assert.True(Module1.GetMessageMap(view) == null);
 	}
 
